@@ -256,8 +256,8 @@ internal static class Setup
 
     static void Collega()
     {
-        Type sh = Type.GetTypeFromProgID("WScript.Shell");
-        object shell = Activator.CreateInstance(sh);
+        object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+        Type sh = shell.GetType();
         string[] lnk = Collegamenti();
         for (int i = 0; i < lnk.Length; i++)
         {
