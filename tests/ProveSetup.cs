@@ -31,10 +31,12 @@ public class ProveSetup : IDisposable
         return Process.Start(psi);
     }
 
-    // Esegue Setup.exe; a ogni dialogo "Zalrevia PDF" preme tasto. Dopo 60 s il processo è terminato.
-    int Esegui(string argomenti, string tasto = null)
+    int Esegui(string argomenti, string tasto = null) { return Mono("\"" + SetupExe + "\" " + argomenti, tasto); }
+
+    // Esegue con Mono la riga data; a ogni dialogo "Zalrevia PDF" preme tasto. Dopo 60 s il processo è terminato.
+    int Mono(string riga, string tasto)
     {
-        using (Process p = Avvia("mono", "\"" + SetupExe + "\" " + argomenti))
+        using (Process p = Avvia("mono", riga))
         {
             DateTime limite = DateTime.Now.AddSeconds(60);
             while (!p.WaitForExit(500) && DateTime.Now < limite && tasto != null)
@@ -112,6 +114,27 @@ public class ProveSetup : IDisposable
         int avviato = Avviato(Exe + "\0--aggiornato\02.3\0", 10);
         Assert.NotEqual(0, avviato);
         Process.GetProcessById(avviato).Kill();
+    }
+
+    [Fact]
+    public void DisinstallaTogliTutto()
+    {
+        Assert.Equal(0, Esegui("/silenzioso " + Scelte));
+        string[][] valori = {
+            new[] { Classi + chiave + ".Documento", "" }, new[] { Classi + @".pdf\OpenWithProgids", chiave + ".Documento" },
+            new[] { Dis, "UninstallString" }, new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "1Apri", "MUIVerb" },
+            new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "2Dividi", "MUIVerb" },
+            new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "3Comprimi", "MUIVerb" },
+            new[] { Classi + @"SystemFileAssociations\.jpg\shell\" + chiave + "Converti", "MUIVerb" },
+            new[] { Classi + @"SystemFileAssociations\.jpeg\shell\" + chiave + "Converti", "MUIVerb" },
+            new[] { Classi + @"SystemFileAssociations\.png\shell\" + chiave + "Converti", "MUIVerb" } };
+        Assert.All(valori, v => Assert.NotNull(Leggi(v[0], v[1])));
+
+        Assert.Equal(0, Mono(Leggi(Dis, "UninstallString") + " /silenzioso", null));
+        Assert.Empty(Directory.GetFiles(Lnk));
+        Assert.All(valori, v => Assert.Null(Leggi(v[0], v[1])));
+        for (int i = 0; i < 40 && Directory.Exists(Cartella); i++) System.Threading.Thread.Sleep(250);
+        Assert.False(Directory.Exists(Cartella));
     }
 
     [Fact]
