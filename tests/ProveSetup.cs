@@ -120,14 +120,12 @@ public class ProveSetup : IDisposable
     public void DisinstallaTogliTutto()
     {
         Assert.Equal(0, Esegui("/silenzioso " + Scelte));
-        string[][] valori = {
+        var valori = new System.Collections.Generic.List<string[]> {
             new[] { Classi + chiave + ".Documento", "" }, new[] { Classi + @".pdf\OpenWithProgids", chiave + ".Documento" },
-            new[] { Dis, "UninstallString" }, new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "1Apri", "MUIVerb" },
-            new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "2Dividi", "MUIVerb" },
-            new[] { Classi + @"SystemFileAssociations\.pdf\shell\" + chiave + "3Comprimi", "MUIVerb" },
-            new[] { Classi + @"SystemFileAssociations\.jpg\shell\" + chiave + "Converti", "MUIVerb" },
-            new[] { Classi + @"SystemFileAssociations\.jpeg\shell\" + chiave + "Converti", "MUIVerb" },
-            new[] { Classi + @"SystemFileAssociations\.png\shell\" + chiave + "Converti", "MUIVerb" } };
+            new[] { Dis, "UninstallString" } };
+        foreach (string verbo in new[] { @".pdf\shell\{0}1Apri", @".pdf\shell\{0}2Dividi", @".pdf\shell\{0}3Comprimi",
+                                         @".jpg\shell\{0}Converti", @".jpeg\shell\{0}Converti", @".png\shell\{0}Converti" })
+            valori.Add(new[] { Classi + @"SystemFileAssociations\" + string.Format(verbo, chiave), "MUIVerb" });
         Assert.All(valori, v => Assert.NotNull(Leggi(v[0], v[1])));
 
         Assert.Equal(0, Mono(Leggi(Dis, "UninstallString") + " /silenzioso", null));
