@@ -177,7 +177,16 @@ internal static class Setup
         // the user.
         for (int prova = 0; prova < 5; prova++)
         {
-            try { Directory.Delete(cartella, true); return; }
+            try
+            {
+                // Only the files that the archive installs go: a chosen folder can also hold
+                // files of the user.
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("programma.zip"))
+                using (ZipArchive zip = new ZipArchive(s, ZipArchiveMode.Read))
+                foreach (ZipArchiveEntry v in zip.Entries)
+                    if (File.Exists(Path.Combine(cartella, v.FullName))) File.Delete(Path.Combine(cartella, v.FullName));
+                return;
+            }
             catch { System.Threading.Thread.Sleep(600); }
         }
         throw new IOException(
@@ -247,7 +256,8 @@ internal static class Setup
             DialogResult r = MessageBox.Show(
                 "Zalrevia PDF " + Versione + (gia ? " ha sostituito la versione precedente." : " è installato.") +
                 "\n\nLo trovi sul Desktop, nel menu Start, in «Apri con» e nel menu del tasto destro dei PDF." +
-                "\n\nLo apro adesso?", "Zalrevia PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                (nonAvviare ? "" : "\n\nLo apro adesso?"), "Zalrevia PDF",
+                nonAvviare ? MessageBoxButtons.OK : MessageBoxButtons.YesNo, MessageBoxIcon.Information);
             // nonAvviare matters only here, after a visible install.
             if (r == DialogResult.Yes && !nonAvviare) Process.Start(Exe);
         }
@@ -365,8 +375,9 @@ internal static class Setup
         if (cartella.IndexOf('"') < 0)
         {
             // ping -n 3 waits about two seconds, so this EXE can exit and release the folder
-            // before rmdir runs.
-            string cmd = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + cartella + "\"";
+            // before del runs; rmdir removes the folder only if no files of the user are left.
+            string cmd = "/c ping 127.0.0.1 -n 3 >nul & del /q \"" + Exe + "\" \"" + Path.Combine(cartella, "Disinstalla.exe") +
+                         "\" & rmdir \"" + cartella + "\"";
             ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", cmd);
             psi.CreateNoWindow = true; psi.UseShellExecute = false;
             // The working directory is outside the folder, otherwise cmd itself would keep it

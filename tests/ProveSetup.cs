@@ -74,7 +74,10 @@ public class ProveSetup : IDisposable
     [Fact]
     public void InstallaInSilenzio()
     {
+        Directory.CreateDirectory(Cartella);
+        File.WriteAllText(Path.Combine(Cartella, "mio.txt"), "dati");
         Assert.Equal(0, Esegui("/silenzioso " + Scelte));
+        Assert.True(File.Exists(Path.Combine(Cartella, "mio.txt")));
         Assert.True(File.Exists(Exe));
         Assert.True(File.Exists(Path.Combine(Cartella, "Disinstalla.exe")));
         Assert.Contains("Arguments=--unisci", File.ReadAllLines(Path.Combine(Lnk, "Zalrevia PDF - Unisci in un solo PDF.lnk")));
@@ -102,14 +105,13 @@ public class ProveSetup : IDisposable
     public void AggiornaNellaStessaCartellaEAvvia()
     {
         Assert.Equal(0, Esegui("/silenzioso " + Scelte));
-        File.WriteAllText(Path.Combine(Cartella, "vecchio.txt"), "");
+        File.WriteAllText(Exe, "vecchio");
         File.Delete(Path.Combine(Lnk, "Zalrevia PDF.lnk"));
         int finito;
         using (Process p = Avvia("true", "")) { p.WaitForExit(); finito = p.Id; }
 
         Assert.Equal(0, Esegui("/aggiorna " + chiave + " /attendi " + finito));
-        Assert.False(File.Exists(Path.Combine(Cartella, "vecchio.txt")));
-        Assert.True(File.Exists(Exe));
+        Assert.NotEqual("vecchio", File.ReadAllText(Exe));
         Assert.True(File.Exists(Path.Combine(Lnk, "Zalrevia PDF.lnk")));
         int avviato = Avviato(Exe + "\0--aggiornato\02.3\0", 10);
         Assert.NotEqual(0, avviato);
@@ -133,6 +135,15 @@ public class ProveSetup : IDisposable
         Assert.All(valori, v => Assert.Null(Leggi(v[0], v[1])));
         for (int i = 0; i < 40 && Directory.Exists(Cartella); i++) System.Threading.Thread.Sleep(250);
         Assert.False(Directory.Exists(Cartella));
+
+        string mio = Path.Combine(Cartella, "mio.txt"), dis = Path.Combine(Cartella, "Disinstalla.exe");
+        Directory.CreateDirectory(Cartella);
+        File.WriteAllText(mio, "dati");
+        Assert.Equal(0, Esegui("/silenzioso " + Scelte));
+        Assert.Equal(0, Mono(Leggi(Dis, "UninstallString") + " /silenzioso", null));
+        for (int i = 0; i < 40 && File.Exists(dis); i++) System.Threading.Thread.Sleep(250);
+        Assert.False(File.Exists(dis) || File.Exists(Exe));
+        Assert.True(File.Exists(mio));
     }
 
     [Fact]
