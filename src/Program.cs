@@ -184,7 +184,10 @@ internal static class Setup
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("programma.zip"))
                 using (ZipArchive zip = new ZipArchive(s, ZipArchiveMode.Read))
                 foreach (ZipArchiveEntry v in zip.Entries)
-                    if (File.Exists(Path.Combine(cartella, v.FullName))) File.Delete(Path.Combine(cartella, v.FullName));
+                {
+                    string f = Path.Combine(cartella, v.FullName);
+                    if (File.Exists(f)) File.Delete(f);
+                }
                 return;
             }
             catch { System.Threading.Thread.Sleep(600); }
