@@ -210,17 +210,17 @@ internal static class Setup
             if (MessageBox.Show(msg, "Zalrevia PDF", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return 2;
         }
 
-        Form msgBox = null;
+        Form attesa = null;
         if (!silenzioso)
         {
-            msgBox = new Form();
-            msgBox.Text = "Zalrevia PDF"; msgBox.FormBorderStyle = FormBorderStyle.FixedDialog;
-            msgBox.ControlBox = false; msgBox.StartPosition = FormStartPosition.CenterScreen;
-            msgBox.ClientSize = new System.Drawing.Size(380, 90);
+            attesa = new Form();
+            attesa.Text = "Zalrevia PDF"; attesa.FormBorderStyle = FormBorderStyle.FixedDialog;
+            attesa.ControlBox = false; attesa.StartPosition = FormStartPosition.CenterScreen;
+            attesa.ClientSize = new System.Drawing.Size(380, 90);
             Label l = new Label(); l.Text = "Installazione in corso, qualche secondo…"; l.Dock = DockStyle.Fill;
             l.TextAlign = System.Drawing.ContentAlignment.MiddleCenter; l.Font = new System.Drawing.Font("Segoe UI", 11);
             // DoEvents lets the window paint before the blocking work starts on this thread.
-            msgBox.Controls.Add(l); msgBox.Show(); Application.DoEvents();
+            attesa.Controls.Add(l); attesa.Show(); Application.DoEvents();
         }
 
         try
@@ -252,7 +252,7 @@ internal static class Setup
             Collega();
             Registra(dis);
         }
-        finally { if (msgBox != null) msgBox.Close(); }
+        finally { if (attesa != null) attesa.Close(); }
 
         if (!silenzioso)
         {
@@ -274,16 +274,16 @@ internal static class Setup
         string[] lnk = Collegamenti();
         for (int i = 0; i < lnk.Length; i++)
         {
-            object linko = sh.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk[i] });
-            Type l = linko.GetType();
-            l.InvokeMember("TargetPath",       BindingFlags.SetProperty, null, linko, new object[] { Exe });
+            object collegamento = sh.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk[i] });
+            Type l = collegamento.GetType();
+            l.InvokeMember("TargetPath",       BindingFlags.SetProperty, null, collegamento, new object[] { Exe });
             // Index 2 is the SendTo shortcut, which gets --unisci; the order in Collegamenti must
             // stay in step with this.
-            l.InvokeMember("Arguments",        BindingFlags.SetProperty, null, linko, new object[] { i == 2 ? "--unisci" : "" });
-            l.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, linko, new object[] { cartella });
-            l.InvokeMember("IconLocation",     BindingFlags.SetProperty, null, linko, new object[] { Exe + ",0" });
-            l.InvokeMember("Description",      BindingFlags.SetProperty, null, linko, new object[] { "Zalrevia PDF - gestione PDF, moduli e verifiche" });
-            l.InvokeMember("Save",             BindingFlags.InvokeMethod, null, linko, null);
+            l.InvokeMember("Arguments",        BindingFlags.SetProperty, null, collegamento, new object[] { i == 2 ? "--unisci" : "" });
+            l.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, collegamento, new object[] { cartella });
+            l.InvokeMember("IconLocation",     BindingFlags.SetProperty, null, collegamento, new object[] { Exe + ",0" });
+            l.InvokeMember("Description",      BindingFlags.SetProperty, null, collegamento, new object[] { "Zalrevia PDF - gestione PDF, moduli e verifiche" });
+            l.InvokeMember("Save",             BindingFlags.InvokeMethod, null, collegamento, null);
         }
     }
 
