@@ -124,7 +124,7 @@ internal static class Setup
         if (attendi > 0)
         {
             // Se il processo è già sparito non c'è nulla da attendere: allora si prosegue.
-            try { Process d = Process.GetProcessById(attendi); d.WaitForExit(15000); } catch { }
+            try { Process.GetProcessById(attendi).WaitForExit(15000); } catch { }
         }
     }
 
